@@ -8,6 +8,7 @@ using SeldeRo.Helpers;
 using SeldeRo.Managers;
 using SeldeRo.Models;
 using SeldeRo.Objects;
+using SeldeRo.Uploader.Cloud;
 using SeldeRo.Uploader.Uploader.Cloud;
 using SeldeRo.Windows;
 using System.ComponentModel;

@@ -8,13 +8,10 @@ using System.Windows;
 using System.Windows.Controls;
 using SeldeRo.API;
 using SeldeRo.API.Objects;
-using SeldeRo.Devices.Sydetra;
 using SeldeRo.Framework;
 using SeldeRo.Helpers;
 using SeldeRo.Managers;
-using SeldeRo.Managers.Devices;
 using SeldeRo.Windows;
-using SeldeRo.Windows.Controls;
 using NLog;
 using RestSharp;
 

@@ -116,6 +116,27 @@ namespace SeldeRo.Database
             }
         }
 
+        /// <summary>
+        /// Like ExecuteNonQuery, with the values bound as parameters (for example @uuid).
+        /// </summary>
+        public int ExecuteNonQuery(string sql, Dictionary<String, Object> parameters)
+        {
+            lock (_dbAccesssLockObject)
+            {
+                using (SQLiteConnection cnn = new SQLiteConnection(connectionString))
+                {
+                    cnn.Open();
+
+                    using (var mycommand = new SQLiteCommand(sql, cnn))
+                    {
+                        foreach (KeyValuePair<String, Object> parameter in parameters)
+                            mycommand.Parameters.AddWithValue(parameter.Key, parameter.Value);
+                        return mycommand.ExecuteNonQuery();
+                    }
+                }
+            }
+        }
+
         public string ExecuteQuery(string sql)
         {
             lock (_dbAccesssLockObject)

@@ -47,7 +47,7 @@ namespace SeldeRo.Helpers
                     { "properties", properties }
                 };
 
-                var serializer = new RestSharp.Serializers.JsonSerializer();
+                var serializer = new RestSharp.Serialization.Json.JsonSerializer();
                 var json = serializer.Serialize(parameters);
                 log.Debug("Send Mixpanel event '" + evt + "' with properties: " + json);
                 // The JSON payload goes Base64-encoded in the query string of a GET request.

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using LibUsbDotNet;
-using LibUsbDotNet.LibUsb;
 using LibUsbDotNet.Main;
 using System.Timers;
-using SeldeRo.Services;
 using SeldeRo.Objects;
 
 namespace SeldeRo.Models {

@@ -267,7 +267,7 @@ namespace SeldeRo.Uploader.Cloud
 			cloudClient = new AmazonS3Client(credentials.GetSessionCredentials(), new AmazonS3Config
 			{
 				ServiceURL = credentials.GetEndpoint(),
-				CommunicationProtocol = Protocol.HTTPS
+				ForcePathStyle = true
 			});
 
 			// When started paused, no queues are created and the folder is not scanned. While the
@@ -769,13 +769,13 @@ namespace SeldeRo.Uploader.Cloud
 		private PutObjectRequest CreateAllocationUploadRequest(string path)
 		{
 			PutObjectRequest toReturn = new PutObjectRequest();
-			toReturn.WithReadWriteTimeout(CLOUD_READWRITE_TIMEOUT);
-			toReturn.Timeout = CLOUD_TIMEOUT;
-			toReturn.WithFilePath(path);
-			toReturn.WithBucketName(credentials.GetBucketName());
+			toReturn.ReadWriteTimeout = TimeSpan.FromMilliseconds(CLOUD_READWRITE_TIMEOUT);
+			toReturn.Timeout = TimeSpan.FromMilliseconds(CLOUD_TIMEOUT);
+			toReturn.FilePath = path;
+			toReturn.BucketName = credentials.GetBucketName();
 			string key = credentials.GenerateAllocationKey(Path.GetFileName(path));
 			log.Debug("Uploading " + path + " using the Amazon key " + key);
-			toReturn.WithKey(key);
+			toReturn.Key = key;
 			return toReturn;
 
 		}
@@ -786,26 +786,26 @@ namespace SeldeRo.Uploader.Cloud
 		private PutObjectRequest CreateFileUploadRequest(string path)
 		{
 			PutObjectRequest toReturn = new PutObjectRequest();
-            toReturn.WithReadWriteTimeout(CLOUD_READWRITE_TIMEOUT);
-            toReturn.Timeout = CLOUD_TIMEOUT;
+            toReturn.ReadWriteTimeout = TimeSpan.FromMilliseconds(CLOUD_READWRITE_TIMEOUT);
+            toReturn.Timeout = TimeSpan.FromMilliseconds(CLOUD_TIMEOUT);
 
 			// The throttled stream enforces the speed limit. UploadProgressCallback reads its
 			// FilePath to find the progress entry.
 			ThrottledStream myStream = new ThrottledStream(path);
-			toReturn.WithInputStream(myStream);
-			toReturn.WithBucketName(credentials.GetBucketName());
-			toReturn.WithKey(credentials.GenerateUploadKey(Path.GetFileName(path)));
+			toReturn.InputStream = myStream;
+			toReturn.BucketName = credentials.GetBucketName();
+			toReturn.Key = credentials.GenerateUploadKey(Path.GetFileName(path));
 			string recordingStartedDateTimeRTC = PhotoHelper.getDateFromFileName(Path.GetFileName(path));
             // Stores the recording time parsed from the file name as object metadata.
-            toReturn.AddHeader("x-amz-meta-taken-at-rtc", recordingStartedDateTimeRTC);
-            toReturn.PutObjectProgressEvent += new EventHandler<PutObjectProgressArgs>(UploadProgressCallback);
+            toReturn.Metadata.Add("x-amz-meta-taken-at-rtc", recordingStartedDateTimeRTC);
+            toReturn.StreamTransferProgress += new EventHandler<StreamTransferProgressArgs>(UploadProgressCallback);
 
 			FileInfo fileInfo = new System.IO.FileInfo(path);
 			log.Debug("Uploading " + fileInfo.Length + " bytes from file " + path + " using the Amazon key " + credentials.GenerateUploadKey(Path.GetFileName(path)));
 			return toReturn;
 		}
 
-		void UploadProgressCallback(object sender, PutObjectProgressArgs args)
+		void UploadProgressCallback(object sender, StreamTransferProgressArgs args)
 		{
 			lock (uploadCountLock)
 			{
