@@ -753,7 +753,7 @@ namespace SeldeRo
 				{
 					// CameraSerialNumber is a comma-separated list of single-quoted serials. The
 					// quotes are part of the match, so serial "12" does not match inside "'123'".
-					if (acc.Camera != null && acc.Camera.SerialNumber.Contains("'"+camera.SerialNumber+"'"))
+					if (acc.CameraSerialNumber.Contains("'"+camera.SerialNumber+"'"))
 					{
 						log.Debug("Removed cam from account " + acc.Email);
 						acc.Camera = null;
@@ -1321,6 +1321,8 @@ namespace SeldeRo
 				_autoupdater.StopLoop();
 				_autoupdater = null;
 			}
+			// A new loop checks at once.
+			InitializeAutoUpdater();
 		}
 
 		private void ExitGracefullyCommand_Execute(object sender, ExecutedRoutedEventArgs e)

@@ -56,7 +56,7 @@ namespace SeldeRo.API
         /// </summary>
         public static event EventHandler SydetraAuthenticationError;
 
-        public static string BaseUrl => ConfigurationManager.AppSettings["ServiceBaseUrl"];
+        public static readonly string BaseUrl = ConfigurationManager.AppSettings["ServiceBaseUrl"];
 
         /// <summary>
         /// The callback gets null when the service cannot be reached.

@@ -14,6 +14,8 @@ namespace SeldeRo.Helpers
         private const int TimeoutMilliseconds = 3000;
         private static readonly DateTime NtpEpoch = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         private static Logger log = LogManager.GetCurrentClassLogger();
+        private static readonly string server = ConfigurationManager.AppSettings["NtpServer"] ?? "pool.ntp.org";
+        private static readonly int port = int.Parse(ConfigurationManager.AppSettings["NtpPort"] ?? "123");
 
         /// <summary>
         /// The callback gets the server's time in UTC, or DateTime.MinValue when there is no
@@ -28,9 +30,6 @@ namespace SeldeRo.Helpers
         {
             try
             {
-                string server = ConfigurationManager.AppSettings["NtpServer"] ?? "pool.ntp.org";
-                int port = int.Parse(ConfigurationManager.AppSettings["NtpPort"] ?? "123");
-
                 var request = new byte[48];
                 request[0] = 0x1B; // leap indicator 0, version 3, mode 3 (client)
 

@@ -84,6 +84,13 @@ namespace SeldeRo.Managers
             if (Accounts == null)
             {
                 Accounts = new AccountList();
+                // Every account added to the list, now or later, relays its transfer flags;
+                // RemoveAccount unsubscribes it again.
+                Accounts.CollectionChanged += (sender, e) =>
+                {
+                    foreach (Account added in e.NewItems ?? new Account[0])
+                        added.PropertyChanged += new PropertyChangedEventHandler(Account_PropertyChanged);
+                };
             }
             else
             {
@@ -92,9 +99,6 @@ namespace SeldeRo.Managers
 
             foreach (Account account in LoadAndInitializeAccountsFromDb())
             {
-                // Subscribed before adding so every account in the list relays its transfer flags;
-                // RemoveAccount unsubscribes it again.
-                account.PropertyChanged += new PropertyChangedEventHandler(Account_PropertyChanged);
                 Accounts.Add(account);
             }
         }

@@ -1,0 +1,102 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using LibUsbDotNet.StandIn;
+using SeldeRo.API;
+using SeldeRo.API.Objects;
+using SeldeRo.Managers;
+using SeldeRo.Objects;
+using SydetraService;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SeldeRo.Tests
+{
+    /// <summary>
+    /// What the tests share: the service stand-in, folders, sign-ins and waiting.
+    /// </summary>
+    public static class World
+    {
+        public const string Bucket = "lifelog-uploads";
+        public static readonly ServiceStandIn Service;
+
+        static World()
+        {
+            Service = new ServiceStandIn(Setting("ServiceBaseUrl"), Setting("StorageEndpoint"), Bucket);
+            Service.Start();
+        }
+
+        public static string Setting(string key) => ConfigurationManager.AppSettings[key];
+
+        public static string NewFolder()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "seldero-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        public static string NewEmail() => Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.org";
+
+        public static void WaitFor(Func<bool> condition, string what, int seconds = 30)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>Waits for an API callback and hands back what it got.</summary>
+        public static T Call<T>(Action<Action<T>> call) where T : class
+        {
+            var done = new ManualResetEventSlim();
+            T result = null;
+            call(value => { result = value; done.Set(); });
+            Assert.True(done.Wait(TimeSpan.FromSeconds(30)), "No answer from the call");
+            return result;
+        }
+
+        public static string LogIn(string email, string password) =>
+            Call<RestSharp.IRestResponse<SydetraAPI.AuthResponse>>(cb => SydetraAPI.Authorize(email, password, cb)).Data.accessToken;
+
+        /// <summary>
+        /// A user logged in as the login window does it: the account is saved and listed.
+        /// </summary>
+        public static Account SignIn(string storageOption = "1")
+        {
+            string email = NewEmail();
+            Service.AddUser("Test User", email, "password1");
+            string token = LogIn(email, "password1");
+            User user = Call<RestSharp.IRestResponse<User>>(cb => SydetraAPI.GetUser(token, cb)).Data;
+            var account = new Account(user.uuid, user.full_name, user.email, token, "", "", storageOption);
+            account.SaveToDb();
+            AccountManager.InstanceAccountManager.Accounts.Add(account);
+            return account;
+        }
+
+        /// <summary>A stand-in Clip holding photos named after the camera clock.</summary>
+        public static ClipDevice NewClip(int clipVersion, int photos = 0, string firmware = "v1.0.0")
+        {
+            var clip = new ClipDevice(clipVersion, "SN" + Guid.NewGuid().ToString("N").Substring(0, 8), NewFolder(), firmware);
+            var random = new Random(1);
+            for (int i = 0; i < photos; i++)
+            {
+                var data = new byte[5000 + i];
+                random.NextBytes(data);
+                File.WriteAllBytes(Path.Combine(clip.PhotoFolder, string.Format("{0}_{1:0000}.jpg", 1765681800 + i * 30, i)), data);
+            }
+            return clip;
+        }
+
+        public static void Unplug(ClipDevice clip)
+        {
+            clip.Unplug();
+            WaitFor(() => CameraManager.InstanceCameraManager.Cameras.All(c => c.GetUniqueUsbID() != clip.DeviceId)
+                && CameraManager.InstanceCameraManager.CameraAttached == null, "the camera to be gone");
+        }
+    }
+}
