@@ -539,11 +539,18 @@ namespace SeldeRo.Managers
 		{
 			if (CamerasWasDetached != null)
 			{
-				System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
+				InvokeOnUiThread(new Action(() =>
 				{
 					CamerasWasDetached(this, new CameraWasDetachedEventArgs(camera, email));
 				}));
 			}
+		}
+
+		// Kept apart so that the camera logic runs where there is no WPF (the tests under Mono)
+		// as long as nobody listens for detaching.
+		private static void InvokeOnUiThread(Action action)
+		{
+			System.Windows.Application.Current.Dispatcher.Invoke(action);
 		}
 
 		#region IDispose Methods

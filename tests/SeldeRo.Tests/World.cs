@@ -95,8 +95,9 @@ namespace SeldeRo.Tests
         public static void Unplug(ClipDevice clip)
         {
             clip.Unplug();
-            WaitFor(() => CameraManager.InstanceCameraManager.Cameras.All(c => c.GetUniqueUsbID() != clip.DeviceId)
-                && CameraManager.InstanceCameraManager.CameraAttached == null, "the camera to be gone");
+            var manager = CameraManager.InstanceCameraManager;
+            Assert.DoesNotContain(manager.Cameras, c => c.GetUniqueUsbID() == clip.DeviceId);
+            Assert.NotEqual(clip.DeviceId, manager.CameraAttached?.GetUniqueUsbID());
         }
     }
 }
