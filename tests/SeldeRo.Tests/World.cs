@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.Configuration;
 using System.IO;
 using System.Linq;
@@ -6,6 +7,8 @@ using System.Threading;
 using LibUsbDotNet.StandIn;
 using SeldeRo.API;
 using SeldeRo.API.Objects;
+using SeldeRo.Database;
+using SeldeRo.Helpers;
 using SeldeRo.Managers;
 using SeldeRo.Objects;
 using SydetraService;
@@ -25,11 +28,21 @@ namespace SeldeRo.Tests
 
         static World()
         {
+            // Mono's ConfigurationManager can answer null while other threads read it for the first
+            // time, so the settings are read here, on one thread, before anything else runs.
+            Assert.NotNull(SQLiteDatabase.InstanceSQLiteDatabase);
+            Assert.NotNull(SydetraAPI.BaseUrl);
+            NtpHelper.GetTimeAsync(time => { }).Wait();
+            // The managers start with the program, before any login or camera.
+            Assert.NotNull(AccountManager.InstanceAccountManager);
+            Assert.NotNull(CameraManager.InstanceCameraManager);
             Service = new ServiceStandIn(Setting("ServiceBaseUrl"), Setting("StorageEndpoint"), Bucket);
             Service.Start();
         }
 
-        public static string Setting(string key) => ConfigurationManager.AppSettings[key];
+        private static readonly NameValueCollection settings = new NameValueCollection(ConfigurationManager.AppSettings);
+
+        public static string Setting(string key) => settings[key];
 
         public static string NewFolder()
         {

@@ -798,7 +798,9 @@ namespace SeldeRo.Uploader.Cloud
 			string recordingStartedDateTimeRTC = PhotoHelper.getDateFromFileName(Path.GetFileName(path));
             // Stores the recording time parsed from the file name as object metadata.
             toReturn.Metadata.Add("x-amz-meta-taken-at-rtc", recordingStartedDateTimeRTC);
-            toReturn.StreamTransferProgress += new EventHandler<StreamTransferProgressArgs>(UploadProgressCallback);
+            // Version 3 of the SDK raises progress with the client as sender, so the request is
+            // handed on as the sender the callback reads.
+            toReturn.StreamTransferProgress += (client, progress) => UploadProgressCallback(toReturn, progress);
 
 			FileInfo fileInfo = new System.IO.FileInfo(path);
 			log.Debug("Uploading " + fileInfo.Length + " bytes from file " + path + " using the Amazon key " + credentials.GenerateUploadKey(Path.GetFileName(path)));
