@@ -22,10 +22,6 @@ namespace SeldeRo.Controls
         /// <summary>True while the view is filled from the camera, so no setting is written back.</summary>
         protected bool isReading;
 
-        public CameraSettingsControl()
-        {
-        }
-
         public CameraSettingsControl(AccountManager accountManager, SettingsWindow settingsWindow)
             : base("Settings")
         {

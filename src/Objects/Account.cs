@@ -144,6 +144,11 @@ namespace SeldeRo.Objects
             }
         }
 
+        /// <summary>
+        /// The settings window's account list shows each account by name.
+        /// </summary>
+        public override string ToString() => FullName;
+
         public void CameraDetached()
         {
             Camera = null;

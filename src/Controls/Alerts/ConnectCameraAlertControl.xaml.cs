@@ -9,7 +9,7 @@ namespace SeldeRo.Controls.Alerts
     public partial class ConnectCameraAlertControl : AlertControlBase
     {
         /// <summary>
-        /// This panel has no handlers of its own. Its XAML holds only an empty grid.
+        /// This panel has no handlers of its own. Its XAML holds only the prompt text.
         /// </summary>
         public ConnectCameraAlertControl()
         {
