@@ -62,6 +62,27 @@ namespace SeldeRo.Tests
         }
 
         [Fact]
+        public void WithTheServiceDownACameraListedOnAnAccountIsAttachedToItLocally()
+        {
+            Account account = SignIn();
+            ClipDevice clip = NewClip(1);
+            account.CameraSerialNumber = "'OTHER', '" + clip.Serial + "'";
+            Service.Stop();
+            try
+            {
+                var attached = PlugAndWait(clip);
+                Assert.True(attached.IsAuthenticated);
+                Assert.Same(account, attached.Account);
+                Assert.Same(attached.Camera, account.Camera);
+            }
+            finally
+            {
+                Service.Start();
+                Unplug(clip);
+            }
+        }
+
+        [Fact]
         public void AnUnownedClip2IsReportedNotAuthenticatedAndKeepsItsUploaderSettings()
         {
             ClipDevice clip = NewClip(2, firmware: "v2.0.1_clip2");
