@@ -60,9 +60,6 @@ namespace LibUsbDotNet.StandIn
 
         public int GetSettingValue(int id) => settings[id];
 
-        /// <summary>Puts the clock off by the given number of seconds.</summary>
-        public void SetClockDrift(long seconds) => clockOffset = seconds;
-
         protected override bool Transfer(UsbSetupPacket packet, byte[] buffer, int length, out int transferred)
         {
             transferred = 0;
