@@ -56,7 +56,6 @@ namespace LibUsbDotNet.StandIn
         public string UploaderServer => strings[4];
         public string AccessToken => strings[5];
         public uint Clock => (uint)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() + clockOffset);
-        public List<string> CommandsRun { get; } = new List<string>();
 
         public int GetSettingValue(int id) => settings[id];
 
@@ -115,7 +114,6 @@ namespace LibUsbDotNet.StandIn
                     if (!InstallFirmware()) return false;
                     break;
                 case Command:
-                    CommandsRun.Add(text);
                     break;
                 default:
                     return false;
