@@ -708,16 +708,13 @@ namespace SeldeRo
 			MixpanelHelper.Track("client_logout", null);
 		}
 
+		/// <summary>
+		/// A login has already created, listed and made current the account of user, so the camera
+		/// goes to the current account either way.
+		/// </summary>
 		internal void ClaimCameraHandler(User user, SydetraAPI.AuthResponse authRes, SydetraCamera camera)
 		{
-			if (user == null)
-			{
-				ExecuteConnectCameraToAccount(null, null, camera);
-			}
-			else
-			{
-				ExecuteConnectCameraToAccount(user, authRes, camera);
-			}
+			ExecuteConnectCameraToAccount(null, null, camera);
 		}
 
 		/// <summary>
@@ -758,6 +755,7 @@ namespace SeldeRo
 						log.Debug("Removed cam from account " + acc.Email);
 						acc.Camera = null;
 						acc.CameraSerialNumber = acc.CameraSerialNumber.Replace("'"+camera.SerialNumber+"'","");
+						acc.SaveToDb();
 					}
 				}
 				else
@@ -765,6 +763,7 @@ namespace SeldeRo
 					acc.Camera = camera;
 					// Adds the serial in the same format, for example "'A1'" becomes "'A1', 'B2'".
 					acc.CameraSerialNumber += ", '" + camera.SerialNumber+"'";
+					acc.SaveToDb();
 				}
 			}
 
@@ -794,7 +793,7 @@ namespace SeldeRo
 				}
 				else
 				{
-					LogoutHandler();
+					Application.Current.Dispatcher.Invoke(new Action(LogoutHandler));
 				}
 			});
 		}

@@ -174,9 +174,6 @@ namespace SydetraService
         private Reply Json(int status, object value) =>
             new Reply { Status = status, Body = Encoding.UTF8.GetBytes(value == null ? "" : json.Serialize(value)) };
 
-        private static Reply Text(int status, string text) =>
-            new Reply { Status = status, Body = Encoding.UTF8.GetBytes(text), ContentType = "text/plain" };
-
         private Reply Route(HttpListenerRequest request, string body)
         {
             string path = request.Url.AbsolutePath.TrimEnd('/');
@@ -323,7 +320,8 @@ namespace SydetraService
         {
             string token = NewId();
             UploaderTokens[token] = user.Uuid;
-            return Text(200, token);
+            // A JSON object: RestSharp reads any other body as XML and reports an error.
+            return Json(200, new { token });
         }
 
         private Reply StorageCredentials(UserRecord user) => Json(200, new

@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Text;
 using LibUsbDotNet.StandIn;
+using SeldeRo.API;
 using SeldeRo.API.Objects;
 using SeldeRo.Managers;
 using SeldeRo.Models;
@@ -96,11 +97,16 @@ namespace SeldeRo.Tests
                 Assert.Equal(2, camera.clipVersion);
                 Assert.Equal("v2.0.1_clip2", camera.FirmwareVersion);
 
+                // The uploader token as TrayWindow asks for it, checks it and sends it.
+                string email = NewEmail();
+                Service.AddUser("Ann Example", email, "password1");
+                var uploaderToken = Call<RestSharp.IRestResponse<APIError>>(cb => SydetraAPI.GetTokenForClipUploader(LogIn(email, "password1"), cb));
+                Assert.True(uploaderToken.ResponseStatus != RestSharp.ResponseStatus.Error && uploaderToken.StatusCode == System.Net.HttpStatusCode.OK);
                 bool tokenSet = false, serverSet = false;
-                camera.setAccessTokenAsync("uploader-token", (ok, e) => tokenSet = ok).Wait();
+                camera.setAccessTokenAsync(uploaderToken.Content, (ok, e) => tokenSet = ok).Wait();
                 camera.setUploaderServerAsync("https://lifelogapp.example", (ok, e) => serverSet = ok).Wait();
                 Assert.True(tokenSet && serverSet);
-                Assert.Equal("uploader-token", clip.AccessToken);
+                Assert.Equal(uploaderToken.Content, clip.AccessToken);
                 Assert.Equal("https://lifelogapp.example", clip.UploaderServer);
 
                 string status = null;

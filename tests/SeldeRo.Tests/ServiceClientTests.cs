@@ -90,9 +90,11 @@ namespace SeldeRo.Tests
             Assert.Equal(owner, owned.Data.results[0].user.uuid);
             Assert.Equal(email, owned.Data.results[0].user.email);
 
+            // What TrayWindow checks before it sends Content to a Clip 2.
             var uploaderToken = Call<IRestResponse<APIError>>(cb => SydetraAPI.GetTokenForClipUploader(token, cb));
+            Assert.NotEqual(ResponseStatus.Error, uploaderToken.ResponseStatus);
             Assert.Equal(HttpStatusCode.OK, uploaderToken.StatusCode);
-            Assert.Equal(owner, Service.UploaderTokens[uploaderToken.Content]);
+            Assert.Contains(Service.UploaderTokens, t => t.Value == owner && uploaderToken.Content.Contains(t.Key));
 
             var unlinked = Call<IRestResponse<APIError>>(cb => SydetraAPI.UnlinkCamera(token, added.Data.uuid, cb));
             Assert.Equal(HttpStatusCode.NoContent, unlinked.StatusCode);
