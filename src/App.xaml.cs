@@ -9,7 +9,8 @@ namespace SeldeRo
 {
     /// <summary>
     /// The start: logs unhandled errors and creates the hidden tray window, whose Loaded handler
-    /// starts the managers. The program ends only through the tray window's ExitGracefully.
+    /// starts the managers. The program ends when the tray window, its main window, closes for
+    /// real (its ExitGracefully, or the settings window closing with no account left).
     /// </summary>
     public partial class App : Application
     {

@@ -116,16 +116,20 @@ namespace SeldeRo.Models
         /// </summary>
         protected byte[] ReadSelected(string what)
         {
-            Write(Select, what);
-            int size = BitConverter.ToInt32(Read(ReadSize, length: 4), 0);
-            var data = new MemoryStream(size);
-            for (int chunk = 0; data.Length < size; chunk++)
+            // One lock for the whole read, so no other request changes the selection midway.
+            lock (usbLock)
             {
-                byte[] part = Read(ReadChunk, value: chunk);
-                if (part.Length == 0) throw new CameraException("The camera sent less than it announced");
-                data.Write(part, 0, part.Length);
+                Write(Select, what);
+                int size = BitConverter.ToInt32(Read(ReadSize, length: 4), 0);
+                var data = new MemoryStream(size);
+                for (int chunk = 0; data.Length < size; chunk++)
+                {
+                    byte[] part = Read(ReadChunk, value: chunk);
+                    if (part.Length == 0) throw new CameraException("The camera sent less than it announced");
+                    data.Write(part, 0, part.Length);
+                }
+                return data.ToArray();
             }
-            return data.ToArray();
         }
 
         protected string ReadString(CameraString which) => Encoding.UTF8.GetString(Read(GetString, (int)which));

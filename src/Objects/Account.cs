@@ -32,7 +32,6 @@ namespace SeldeRo.Objects
         private bool _isTransferringFromCamera;
         private bool _isAnalyzing;
         private int _uploadProgress;
-        private bool _isTrayWindowVisible;
 
         public Account(string uuid, string name, string email, string accessToken, string avatarUrl, string cameraSerial, string storageOpt)
         {
@@ -131,17 +130,12 @@ namespace SeldeRo.Objects
         }
 
         /// <summary>
-        /// Percent of the current upload session; changes are only raised while the tray window
-        /// shows.
+        /// Percent of the current upload session, shown in the tray window's account list.
         /// </summary>
         public int UploadProgress
         {
             get { return _uploadProgress; }
-            set
-            {
-                _uploadProgress = value;
-                if (_isTrayWindowVisible) NotifyPropertyChanged("UploadProgress");
-            }
+            set { _uploadProgress = value; NotifyPropertyChanged("UploadProgress"); }
         }
 
         /// <summary>
@@ -156,8 +150,7 @@ namespace SeldeRo.Objects
 
         public void TrayWindowVisibilityChanged(Visibility visibility)
         {
-            _isTrayWindowVisible = visibility == Visibility.Visible;
-            if (_isTrayWindowVisible) NotifyPropertyChanged("UploadProgress");
+            if (visibility == Visibility.Visible) NotifyPropertyChanged("UploadProgress");
         }
 
         /// <summary>
@@ -196,6 +189,8 @@ namespace SeldeRo.Objects
         public void OnAccountRemoved()
         {
             AccountStore.Instance.Delete(Uuid);
+            // Ends its camera transfer: the photos not yet taken stay on the camera.
+            Camera = null;
             Dispose();
         }
 

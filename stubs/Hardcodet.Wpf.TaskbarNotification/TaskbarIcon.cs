@@ -1,5 +1,6 @@
 // Stand-in for Hardcodet.Wpf.TaskbarNotification (not served here): the tray icon, handed on to
 // the WinForms NotifyIcon. Right click opens the WPF ContextMenu; left click raises TrayLeftMouseUp.
+// The icon is removed when the application exits.
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
@@ -25,6 +26,9 @@ namespace Hardcodet.Wpf.TaskbarNotification
         public TaskbarIcon()
         {
             Visibility = Visibility.Collapsed;
+            // The icon leaves the notification area when the application exits.
+            if (Application.Current != null)
+                Application.Current.Exit += (sender, e) => RemoveTaskbarIcon();
         }
 
         public string ToolTipText

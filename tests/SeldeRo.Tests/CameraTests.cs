@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using LibUsbDotNet.StandIn;
 using SeldeRo.API;
@@ -116,6 +117,34 @@ namespace SeldeRo.Tests
             finally
             {
                 Unplug(clip);
+            }
+        }
+
+        [Fact]
+        public void PropertyQueriesDuringATransferLeaveEveryPhotoWhole()
+        {
+            ClipDevice clip = NewClip(2, photos: 120, photoSize: 40000);
+            var originals = Directory.GetFiles(clip.PhotoFolder).ToDictionary(Path.GetFileName, File.ReadAllBytes);
+            SydetraCamera camera = PlugAndWait(clip).Camera;
+            var local = new Account("0123456789ABCDEF0123456789ABCDEF", "Lifelog Clip", string.Empty, string.Empty, string.Empty, camera.SerialNumber, "2");
+            try
+            {
+                local.Camera = camera;
+                // As the diagnostics report asks while the photos come off.
+                var deadline = DateTime.UtcNow.AddSeconds(30);
+                while (Directory.GetFiles(clip.PhotoFolder).Length > 0 && DateTime.UtcNow < deadline)
+                    camera.getPropertyAsJsonAsync("Status", (json, e) => { }).Wait();
+
+                Assert.Empty(Directory.GetFiles(clip.PhotoFolder));
+                foreach (var photo in originals)
+                    Assert.Equal(photo.Value, File.ReadAllBytes(Path.Combine(local.LocalPath, local.Email, photo.Key)));
+            }
+            finally
+            {
+                Unplug(clip);
+                local.Dispose();
+                foreach (string name in originals.Keys)
+                    File.Delete(Path.Combine(local.LocalPath, local.Email, name));
             }
         }
 

@@ -89,6 +89,30 @@ namespace SeldeRo.Tests
         }
 
         [Fact]
+        public void LoggingOutDuringATransferLeavesThePhotosNotYetTakenOnTheCamera()
+        {
+            Account account = SignIn();
+            ClipDevice clip = NewClip(1, photos: 400, photoSize: 60000);
+            Service.AddCamera(clip.Serial, 1, account.Uuid);
+            clip.Plug();
+            try
+            {
+                WaitFor(() => account.CameraFilesLeft > 0 && account.CameraFilesLeft < 390, "the first photos to leave the camera");
+                AccountManager.InstanceAccountManager.CurrentAccount = account;
+                AccountManager.InstanceAccountManager.Logout();
+                int onCamera = Directory.GetFiles(clip.PhotoFolder).Length;
+
+                Thread.Sleep(3000);
+                // At most the event being packed at log out leaves the camera after it.
+                Assert.InRange(Directory.GetFiles(clip.PhotoFolder).Length, onCamera - 20, onCamera);
+            }
+            finally
+            {
+                Unplug(clip);
+            }
+        }
+
+        [Fact]
         public void WithTheServiceDownALocalStorageAccountKeepsThePhotosOnThisComputer()
         {
             ClipDevice clip = NewClip(2, photos: 3);

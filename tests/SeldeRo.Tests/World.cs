@@ -92,13 +92,13 @@ namespace SeldeRo.Tests
         }
 
         /// <summary>A stand-in Clip holding photos named after the camera clock.</summary>
-        public static ClipDevice NewClip(int clipVersion, int photos = 0, string firmware = "v1.0.0")
+        public static ClipDevice NewClip(int clipVersion, int photos = 0, string firmware = "v1.0.0", int photoSize = 5000)
         {
             var clip = new ClipDevice(clipVersion, "SN" + Guid.NewGuid().ToString("N").Substring(0, 8), NewFolder(), firmware);
             var random = new Random(1);
             for (int i = 0; i < photos; i++)
             {
-                var data = new byte[5000 + i];
+                var data = new byte[photoSize + i];
                 random.NextBytes(data);
                 File.WriteAllBytes(Path.Combine(clip.PhotoFolder, string.Format("{0}_{1:0000}.jpg", 1765681800 + i * 30, i)), data);
             }

@@ -116,7 +116,8 @@ namespace SeldeRo.Uploader.Uploader
                 camera.UnloadingProgress = 100 * done / files.Count;
             }
 
-            if (batch.Count > 0)
+            // An account that lost the camera leaves an unpacked event's photos on it.
+            if (batch.Count > 0 && Account.Camera == camera)
             {
                 PackEvent(camera, batch);
             }
