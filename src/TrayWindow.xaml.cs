@@ -980,7 +980,7 @@ namespace SeldeRo
 				else if (!AccountManager.InstanceAccountManager.HasAccounts() && CameraManager.InstanceCameraManager.IsCameraAttached)
 				{
 					// "Connect this computer" -> "Login screen"
-					if (settingsWindow != null && !settingsWindow.IsLoaded)
+					if (settingsWindow == null || !settingsWindow.IsLoaded)
 						OpenLogin(null);
 					else if (settingsWindow != null && settingsWindow.IsLoaded)
 					{

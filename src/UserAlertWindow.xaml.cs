@@ -118,8 +118,6 @@ namespace SeldeRo
             // just replaced, so these are the new handlers, not the ones that were attached
             // before.
             RemoveButtonHandlers();
-            // Returns null for UserAlertType.None, so the property assignments below would throw
-            // for that type.
             AlertControlBase alertControl = SetupAlertControl(windowSettings.AlertType);
             alertControl.AlertTitleText = windowSettings.TitleText;
             alertControl.AlertDescriptionText = windowSettings.DescriptionText;
@@ -173,7 +171,8 @@ namespace SeldeRo
                     break;
 
                 // Information and RetryOnError share one control; only the titles and handlers
-                // passed in set them apart.
+                // passed in set them apart. Settings that name no type get the same control.
+                case UserAlertType.None:
                 case UserAlertType.Information:
                 case UserAlertType.RetryOnError:
                     AlertControlHolder.Children.Add(new GenericRetryAlertControl { Window = this });

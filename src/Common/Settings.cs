@@ -71,9 +71,10 @@ namespace SeldeRo.Common
 
                     if (subKey == null)
                     {
-                        key.CreateSubKey(SubKey);
+                        key.CreateSubKey(SubKey).Close();
                         subKey = key.OpenSubKey(SubKey, writeable);
                     }
+                    key.Close();
                     return subKey;
                 }
             }

@@ -273,7 +273,7 @@ namespace SeldeRo.Controls
             {
                 SydetraAPI.Authorize(signupData.Email, signupData.Password, authRes =>
                 {
-                    if (authRes.ResponseStatus != RestSharp.ResponseStatus.Error &&
+                    if (authRes != null && authRes.ResponseStatus != RestSharp.ResponseStatus.Error &&
                         authRes.StatusCode == System.Net.HttpStatusCode.OK)
                     {
                         // Fetching the user needs the access token returned by the login.
@@ -292,12 +292,8 @@ namespace SeldeRo.Controls
                     }
                     else
                     {
-                        // The login callback may run off the UI thread, so the dependency property
-                        // is set through the dispatcher.
-                        Application.Current.Dispatcher.Invoke(new Action(() =>
-                        {
-                            IsLoading = false;
-                        }));
+                        // ShowError marshals to the UI thread itself, and enables the button again.
+                        ShowError("Account was created successfully, but login failed. Please try again later.");
                     }
                 });
             }

@@ -25,6 +25,12 @@ namespace SeldeRo.Controls
             typeof(LeftSideControl),
             new PropertyMetadata(false));
 
+        public static readonly DependencyProperty IsSignupSelectedProperty = DependencyProperty.Register(
+            "IsSignupSelected",
+            typeof(bool),
+            typeof(LeftSideControl),
+            new PropertyMetadata(false));
+
         public static readonly DependencyProperty IsGeneralSettingsHeaderVisibleProperty = DependencyProperty.Register(
             "IsGeneralSettingsHeaderVisible",
             typeof(bool),
@@ -84,14 +90,11 @@ namespace SeldeRo.Controls
         {
             get
             {
-                // IsSignupSelected has no property of its own: it reads and writes the same
-                // dependency property as IsGeneralSettingsSelected, so setting either one changes
-                // both.
-                return (bool)this.GetValue(IsGeneralSettingsSelectedProperty);
+                return (bool)this.GetValue(IsSignupSelectedProperty);
             }
             set
             {
-                this.SetValue(IsGeneralSettingsSelectedProperty, value);
+                this.SetValue(IsSignupSelectedProperty, value);
             }
         }
 
@@ -291,7 +294,7 @@ namespace SeldeRo.Controls
             // headerType asks for. None keeps only these defaults.
             IsAccountListVisible = false;
             IsLoginHeaderVisible = false;
-            IsSignupHeaderVisible = true;
+            IsSignupHeaderVisible = false;
             IsGeneralSettingsHeaderVisible = false;
             SectionHeaderText = headerText;
 
@@ -309,9 +312,7 @@ namespace SeldeRo.Controls
             switch (headerType)
             {
                 case SectionHeaderType.Login:
-                    // Login sets the login header to false, the same value it was just reset to,
-                    // so this case changes nothing.
-                    IsLoginHeaderVisible = false;
+                    IsLoginHeaderVisible = true;
                     break;
                 case SectionHeaderType.Signup:
                     IsSignupHeaderVisible = true;
@@ -629,9 +630,7 @@ namespace SeldeRo.Controls
         private void GeneralSettingsButton_Click(object sender, RoutedEventArgs e)
         {
             IsGeneralSettingsSelected = true;
-            // Because IsSignupSelected shares its backing property with IsGeneralSettingsSelected,
-            // this line stores the same true value again.
-            IsSignupSelected = true;
+            IsSignupSelected = false;
             AccountsListBox.SelectedItem = null;
             this.settingsWindow.ShowGeneralSettings();
         }
@@ -639,9 +638,6 @@ namespace SeldeRo.Controls
         private void SigninButton_Click(object sender, RoutedEventArgs e)
         {
             IsGeneralSettingsSelected = false;
-            // Because IsSignupSelected shares its backing property with IsGeneralSettingsSelected,
-            // this overwrites the false set on the line above and leaves the general settings
-            // entry selected.
             IsSignupSelected = true;
             AccountsListBox.SelectedItem = null;
             this.settingsWindow.ShowLoginControl("");

@@ -105,7 +105,10 @@ namespace SeldeRo.Controls
 		}
 
 		public override void OnDefaultButtonPressed()
-		{	this.PerformLogin();
+		{	// Enter does what the login button does, and nothing while a login is running.
+			if(this.LoginButton.IsEnabled)
+			{	this.PerformLogin();
+			}
 		}
 
         private void AuthorizationBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {

@@ -607,7 +607,7 @@ namespace SeldeRo.Managers
 					}
 					else if (latestAvailableFirmware.minor_version == minorFw)
 					{
-						if (latestAvailableFirmware.patch_version != patchFw)
+						if (latestAvailableFirmware.patch_version > patchFw)
 						{
 							newerFirmwareAvailable = true;
 						}
@@ -642,11 +642,13 @@ namespace SeldeRo.Managers
 								// unpack gzip'ed firmware for unpatched Clips 1
 								string tempFile = Path.GetTempFileName();
 								GzipHelper.GzipDecompressFile(fwFileName, tempFile);
+								File.Delete(fwFileName);
 								fwFileName = tempFile;
 							}
 
 							Camera.sendFirmwareToDeviceAsync(fwFileName, (bool success, Exception e) =>
 							{
+								File.Delete(fwFileName);
 								log.Info((success) ? "Firmware successfully sent to device" : "Failed sending firmware to device");
 								if (success)
 								{

@@ -107,7 +107,7 @@ namespace SeldeRo.Windows
         /// <summary>
         /// Reset steps run in strict order: delete files, set factory mode, then unlink on the
         /// server. Each callback fires regardless of the previous step's result, so the unlink
-        /// happens even if deletion or factory mode failed.
+        /// happens even if deletion or factory mode failed; the alert then says so.
         /// </summary>
         private void FactoryResetClipButton_Click(object sender, RoutedEventArgs e)
         {
@@ -143,7 +143,9 @@ namespace SeldeRo.Windows
                                         },
                                         IsModal = false,
                                         TitleText = "Camera reset",
-                                        DescriptionText = "All files on the camera has been deleted and its settings has been factory reset. The camera was also removed from its account."
+                                        DescriptionText = deleteSucceded && factoryModeSuccess
+                                            ? "All files on the camera has been deleted and its settings has been factory reset. The camera was also removed from its account."
+                                            : "The camera was removed from its account, but deleting its files or resetting its settings failed, so data may remain on the camera."
                                     };
                                     
                                     cameraFactoryResetDoneWindow = UserAlertWindow.Show(settings);

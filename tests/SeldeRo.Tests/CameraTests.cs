@@ -169,7 +169,7 @@ namespace SeldeRo.Tests
         }
 
         [Fact]
-        public void NewerFirmwareReachesTheCameraUnpackedAndAnEqualVersionIsLeftAlone()
+        public void NewerFirmwareReachesTheCameraUnpackedAndAnEqualOrOlderVersionIsLeftAlone()
         {
             ClipDevice clip = NewClip(1, firmware: "v1.0.0");
             SydetraCamera camera = PlugAndWait(clip).Camera;
@@ -177,22 +177,26 @@ namespace SeldeRo.Tests
             {
                 var packed = new MemoryStream();
                 using (var gzip = new GZipStream(packed, CompressionMode.Compress))
-                    gzip.Write(FirmwareImage("v1.2.0"), 0, FirmwareImage("v1.2.0").Length);
-                Service.PublishFirmware(1, 1, 2, 0, packed.ToArray());
-                var newer = new CameraFirmwareUpdateInfo { major_version = 1, minor_version = 2, patch_version = 0, url = Service.BaseUrl + "firmware/1/v1.2.0" };
+                    gzip.Write(FirmwareImage("v1.2.1"), 0, FirmwareImage("v1.2.1").Length);
+                Service.PublishFirmware(1, 1, 2, 1, packed.ToArray());
+                var newer = new CameraFirmwareUpdateInfo { major_version = 1, minor_version = 2, patch_version = 1, url = Service.BaseUrl + "firmware/1/v1.2.1" };
 
                 Manager.CheckAndUpdateCameraFirmware(camera, newer);
                 WaitFor(() => camera.IsFirmwareUpdated, "the firmware update");
-                Assert.Equal("v1.2.0", clip.FirmwareVersion);
-                Assert.Equal("v1.2.0", camera.FirmwareVersion);
+                Assert.Equal("v1.2.1", clip.FirmwareVersion);
+                Assert.Equal("v1.2.1", camera.FirmwareVersion);
 
-                // Were this image sent, the camera would report v9.9.9.
-                Service.PublishFirmware(1, 1, 2, 0, FirmwareImage("v9.9.9"));
-                camera.IsFirmwareUpdated = false;
-                Manager.CheckAndUpdateCameraFirmware(camera, newer);
-                System.Threading.Thread.Sleep(1000);
-                Assert.False(camera.IsFirmwareUpdated);
-                Assert.Equal("v1.2.0", clip.FirmwareVersion);
+                // Were these images sent, the camera would report v9.9.9: the same version, then
+                // an older patch of the same major and minor.
+                for (int patch = 1; patch >= 0; patch--)
+                {
+                    Service.PublishFirmware(1, 1, 2, patch, FirmwareImage("v9.9.9"));
+                    camera.IsFirmwareUpdated = false;
+                    Manager.CheckAndUpdateCameraFirmware(camera, new CameraFirmwareUpdateInfo { major_version = 1, minor_version = 2, patch_version = patch, url = Service.BaseUrl + "firmware/1/v1.2." + patch });
+                    System.Threading.Thread.Sleep(1000);
+                    Assert.False(camera.IsFirmwareUpdated);
+                    Assert.Equal("v1.2.1", clip.FirmwareVersion);
+                }
             }
             finally
             {

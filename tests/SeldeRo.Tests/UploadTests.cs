@@ -84,7 +84,19 @@ namespace SeldeRo.Tests
 
             controller.PauseCloudStorageUpload();
             Assert.False(account.IsPaused);
-            WaitFor(() => StoredUnder(account.Uuid + "/uploads/").Count == 1, "the held upload", 60);
+            WaitFor(() => StoredUnder(account.Uuid + "/uploads/").Count == 1 && !account.IsUploading, "the held upload", 60);
+
+            // A file whose task starts as the user pauses is held back by the task, and counted once
+            // when the uploads resume.
+            string late = Path.Combine(NewFolder(), "event_1765681830_2.tar");
+            File.WriteAllBytes(late, new byte[30000]);
+            account.IsPaused = true;
+            controller.AddToCache(late);
+            Thread.Sleep(1000);
+            account.IsPaused = false;
+            controller.PauseCloudStorageUpload();
+            controller.PauseCloudStorageUpload();
+            WaitFor(() => StoredUnder(account.Uuid + "/uploads/").Count == 2 && !account.IsUploading, "the held-back upload to complete", 60);
             controller.Stop();
         }
 

@@ -286,7 +286,7 @@ namespace SeldeRo.Uploader.Cloud
 		/// <summary>
 		/// Resumes after Stop. The queues and the token are rebuilt before anything is queued,
 		/// because the old token is already cancelled and tasks created with it would never run.
-		/// Paths deferred while paused are queued again, and their sizes are counted again.
+		/// Paths held while paused are queued again; a path already counted is not counted again.
 		/// </summary>
 		public void Restart()
 		{
@@ -300,12 +300,18 @@ namespace SeldeRo.Uploader.Cloud
 						InitiateTaskQueues();
 						ResetCancellationToken();
 						UploadAvailableFiles(monitorFolder, false);
-						foreach (string path in pausedUploadsList)
+						lock (pausedUploadsList)
 						{
-							QueueUploadRequest(path, true);
-						}
+							foreach (string path in pausedUploadsList)
+							{
+								// A path deferred by its task was counted when it was first queued.
+								bool counted;
+								lock (uploadCountLock) counted = uploadProgressReports.ContainsKey(path);
+								QueueUploadRequest(path, !counted);
+							}
 
-						pausedUploadsList.Clear();
+							pausedUploadsList.Clear();
+						}
 						transferRateHistory.Clear();
 					}
 					catch (Exception e)
@@ -488,9 +494,9 @@ namespace SeldeRo.Uploader.Cloud
 		private void NotifyMixpanelThatSessionIsComplete()
 		{
 			// Upload complete
-			if (willReceiveCount == 0 && doneSize > 0 && TransferTotalSize > 0 && doneSize >= TransferTotalSize)
+			lock (uploadCountLock)
 			{
-				lock (uploadCountLock)
+				if (willReceiveCount == 0 && doneSize > 0 && TransferTotalSize > 0 && doneSize >= TransferTotalSize)
 				{
 					uint timeTakenSec = TimeHelper.UnixTimestamp() - UploadStartedTimestamp;
 
@@ -516,6 +522,7 @@ namespace SeldeRo.Uploader.Cloud
 				doneCount = 0;
 				doneSize = 0;
 				totalSize = 0;
+				UploadStartedTimestamp = 0;
 				uploadProgressReports.Clear();
 			}
 		}
@@ -554,7 +561,7 @@ namespace SeldeRo.Uploader.Cloud
 				}
 				else
 				{
-					pausedUploadsList.Add(path);
+					DeferUpload(path);
 				}
 			}
 			catch (Exception)
@@ -633,7 +640,10 @@ namespace SeldeRo.Uploader.Cloud
 
 		private void DeferUpload(string path)
 		{
-			pausedUploadsList.Add(path);
+			lock (pausedUploadsList)
+			{
+				pausedUploadsList.Add(path);
+			}
 		}
 
 		///<summary>
@@ -686,7 +696,7 @@ namespace SeldeRo.Uploader.Cloud
 				AllocationUploadFailed(path, e);
 				log.Debug(e.ToString());
 			}
-			catch (TaskCanceledException)
+			catch (OperationCanceledException)
 			{
 				log.Debug("CloudStorageEngine: CancellationIsRequested, calling ThrowIfCancellationRequested");
 			}
@@ -722,6 +732,7 @@ namespace SeldeRo.Uploader.Cloud
 				PutObjectRequest request = CreateFileUploadRequest(path);
 				if (token.IsCancellationRequested)
 				{
+					request.InputStream.Dispose();
 					DeferUpload(path);
 					token.ThrowIfCancellationRequested();
 				}
@@ -753,7 +764,7 @@ namespace SeldeRo.Uploader.Cloud
 				FileUploadFailed(path, e);
 				log.Debug(e.ToString());
 			}
-			catch (TaskCanceledException)
+			catch (OperationCanceledException)
 			{
 				log.Debug("CloudStorageEngine: CancellationIsRequested, calling ThrowIfCancellationRequested");
 			}
@@ -831,9 +842,9 @@ namespace SeldeRo.Uploader.Cloud
 		public void UploadSucceeded(string path, string key)
 		{
 			uploadedFiles.Add(key);
-			if (uploadProgressReports.ContainsKey(path))
+			lock (uploadCountLock)
 			{
-				lock (uploadCountLock)
+				if (uploadProgressReports.ContainsKey(path))
 				{
 					// Only .tar uploads count toward the completed-file count.
 					if (path.EndsWith(".tar"))
