@@ -420,7 +420,7 @@ namespace SeldeRo
 
 			if (localStorageAccount == null)
 			{
-				localStorageAccount = new Account("0123456789ABCDEF0123456789ABCDEF", "Lifelog Clip", string.Empty, string.Empty, string.Empty, LocalStorageCam.SerialNumber, "2");
+				localStorageAccount = new Account("0123456789ABCDEF0123456789ABCDEF", "Lifelog Clip", string.Empty, string.Empty, string.Empty, LocalStorageCam.SerialNumber, Account.LocalStorage);
 				localStorageAccount.SaveToDb();
 				AccountManager.InstanceAccountManager.Accounts.Add(localStorageAccount);
 			}
@@ -845,7 +845,7 @@ namespace SeldeRo
 			}
 
 			// Save in database
-			var account = new Account(user.uuid, user.full_name, user.email, authRes.accessToken, avatar, cameraSerial, "1");
+			var account = new Account(user.uuid, user.full_name, user.email, authRes.accessToken, avatar, cameraSerial, Account.CloudStorage);
 			account.SaveToDb();
 
 			return account;

@@ -379,7 +379,7 @@ namespace SeldeRo.Controls
         private SeldeRo.Objects.Account SaveAccountBySignupResponse(SeldeRo.API.Objects.User user, SeldeRo.API.SydetraAPI.AuthResponse authRes)
         {
             var avatarUrl = user.avatar != null ? user.avatar.src : string.Empty;
-            var account = new SeldeRo.Objects.Account(user.uuid, user.full_name, user.email, authRes.accessToken, avatarUrl, user.camera[0].serial_number, "1");
+            var account = new SeldeRo.Objects.Account(user.uuid, user.full_name, user.email, authRes.accessToken, avatarUrl, user.camera[0].serial_number, Account.CloudStorage);
             account.SaveToDb();
             return account;
         }

@@ -417,7 +417,7 @@ namespace SeldeRo.Managers
 									string.Empty,
 									res.Data.results[0].user.avatar != null ? res.Data.results[0].user.avatar.src : string.Empty,
 									res.Data.results[0].serial_number,
-									"1")
+									Account.CloudStorage)
 								);
 							return;
 						}

@@ -126,7 +126,7 @@ namespace SeldeRo.Tests
             ClipDevice clip = NewClip(2, photos: 120, photoSize: 40000);
             var originals = Directory.GetFiles(clip.PhotoFolder).ToDictionary(Path.GetFileName, File.ReadAllBytes);
             SydetraCamera camera = PlugAndWait(clip).Camera;
-            var local = new Account("0123456789ABCDEF0123456789ABCDEF", "Lifelog Clip", string.Empty, string.Empty, string.Empty, camera.SerialNumber, "2");
+            var local = new Account("0123456789ABCDEF0123456789ABCDEF", "Lifelog Clip", string.Empty, string.Empty, string.Empty, camera.SerialNumber, Account.LocalStorage);
             try
             {
                 local.Camera = camera;

@@ -145,7 +145,7 @@ namespace SeldeRo.Tests
             Assert.Equal(clip.Serial, error.CameraSerialNumber);
 
             // What "Use local storage" does in the retry alert.
-            var local = new Account("0123456789ABCDEF0123456789ABCDEF", "Lifelog Clip", string.Empty, string.Empty, string.Empty, error.Camera.SerialNumber, "2");
+            var local = new Account("0123456789ABCDEF0123456789ABCDEF", "Lifelog Clip", string.Empty, string.Empty, string.Empty, error.Camera.SerialNumber, Account.LocalStorage);
             local.SaveToDb();
             AccountManager.InstanceAccountManager.Accounts.Add(local);
             local.Camera = error.Camera;
