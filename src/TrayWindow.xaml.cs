@@ -1282,9 +1282,9 @@ namespace SeldeRo
 				SizeChanged -= TrayWindow_OnSizeChanged;
 				SourceInitialized -= TrayWindow_SourceInitialized;
 			}
-			catch (Exception telrre)
+			catch (Exception ex)
 			{
-				log.Debug(telrre.Message);
+				log.Debug(ex.Message);
 			}
 		}
 

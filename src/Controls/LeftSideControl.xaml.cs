@@ -393,31 +393,31 @@ namespace SeldeRo.Controls
                     // Each property query is waited on before the next one starts, so the lines
                     // land in cameraData in a fixed order. The block runs on the UI thread, so the
                     // window is unresponsive until all four queries return.
-                    camera.getPropertyAsJsonAsync("DeviceName", (jsonStuff, e) => {
-                        if (jsonStuff != null)
+                    camera.getPropertyAsJsonAsync("DeviceName", (json, e) => {
+                        if (json != null)
                         {
-                            cameraData += jsonStuff + "\n";
+                            cameraData += json + "\n";
                         }
                     }).Wait();
-                    camera.getPropertyAsJsonAsync("Networks", (jsonStuff, e) =>
+                    camera.getPropertyAsJsonAsync("Networks", (json, e) =>
                     {
-                        if (jsonStuff != null)
+                        if (json != null)
                         {
-                            cameraData += jsonStuff + "\n";
+                            cameraData += json + "\n";
                         }
                     }).Wait();
-                    camera.getPropertyAsJsonAsync("BSS", (jsonStuff, e) =>
+                    camera.getPropertyAsJsonAsync("BSS", (json, e) =>
                     {
-                        if (jsonStuff != null)
+                        if (json != null)
                         {
-                            cameraData += jsonStuff + "\n";
+                            cameraData += json + "\n";
                         }
                     }).Wait();
-                    camera.getPropertyAsJsonAsync("Status", (jsonStuff, e) =>
+                    camera.getPropertyAsJsonAsync("Status", (json, e) =>
                     {
-                        if (jsonStuff != null)
+                        if (json != null)
                         {
-                            cameraData += jsonStuff + "\n";
+                            cameraData += json + "\n";
                         }
                     }).Wait();
                 }
@@ -599,7 +599,7 @@ namespace SeldeRo.Controls
             return null;
         }
 
-        private void NewButt_Click(object sender, RoutedEventArgs e)
+        private void DiagnosticsButton_Click(object sender, RoutedEventArgs e)
         {
             IsGeneralSettingsSelected = false;
 

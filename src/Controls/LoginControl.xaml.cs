@@ -23,7 +23,7 @@ namespace SeldeRo.Controls
 		/// <summary>
 		/// This holds the credentials passed to the background worker.
 		/// </summary>
-		class Credz {
+		class LoginCredentials {
 			internal string email;
 			internal string password;
 		}
@@ -117,7 +117,7 @@ namespace SeldeRo.Controls
 
         private void AuthorizationBackgroundWorker_DoWork(object sender, DoWorkEventArgs e) {
             // This runs on a worker thread, not the UI thread.
-            this.AuthorizeUser(e.Argument as Credz);
+            this.AuthorizeUser(e.Argument as LoginCredentials);
         }
 
         #region Click Events
@@ -152,16 +152,16 @@ namespace SeldeRo.Controls
             }
 
 			this.IsLoading = true;
-			AuthorizationBackgroundWorker.RunWorkerAsync(new Credz {
+			AuthorizationBackgroundWorker.RunWorkerAsync(new LoginCredentials {
 				email = this.EmailField.Text,
 				password = this.PasswordField.Password
 			});
 		}
 
-		private void AuthorizeUser(Credz credz) {
+		private void AuthorizeUser(LoginCredentials credentials) {
             // The callbacks below may run off the UI thread, so they touch controls only through
             // ShowError or Dispatcher.Invoke.
-            SydetraAPI.Authorize(credz.email, credz.password, (IRestResponse<SydetraAPI.AuthResponse> authRes) => {
+            SydetraAPI.Authorize(credentials.email, credentials.password, (IRestResponse<SydetraAPI.AuthResponse> authRes) => {
                 // A null response is treated as offline mode rather than as bad credentials.
                 if(authRes == null)
                 {

@@ -16,7 +16,7 @@ namespace SeldeRo.Database
         private const long DB_VERSION = 3;
         private static Object _createSingletonLockObject = new Object();
         private static SQLiteDatabase _instanceSQLiteDatabase = null;
-        private Object _dbAccesssLockObject = new Object();
+        private Object _dbAccessLockObject = new Object();
 
         public static SQLiteDatabase InstanceSQLiteDatabase
         {
@@ -99,7 +99,7 @@ namespace SeldeRo.Database
         /// </summary>
         public int ExecuteNonQuery(string sql)
         {
-            lock (_dbAccesssLockObject)
+            lock (_dbAccessLockObject)
             {
                 int rowsUpdated = 0;
 
@@ -121,7 +121,7 @@ namespace SeldeRo.Database
         /// </summary>
         public int ExecuteNonQuery(string sql, Dictionary<String, Object> parameters)
         {
-            lock (_dbAccesssLockObject)
+            lock (_dbAccessLockObject)
             {
                 using (SQLiteConnection cnn = new SQLiteConnection(connectionString))
                 {
@@ -139,7 +139,7 @@ namespace SeldeRo.Database
 
         public string ExecuteQuery(string sql)
         {
-            lock (_dbAccesssLockObject)
+            lock (_dbAccessLockObject)
             {
                 object value;
                 using (SQLiteConnection cnn = new SQLiteConnection(connectionString))
@@ -159,7 +159,7 @@ namespace SeldeRo.Database
 
         public DataTable GetDataTable(string sql)
         {
-            lock (_dbAccesssLockObject)
+            lock (_dbAccessLockObject)
             {
                 DataTable dt = new DataTable();
 
@@ -187,7 +187,7 @@ namespace SeldeRo.Database
         /// </summary>
         public bool Insert(String table, Dictionary<String, String> data)
         {
-            lock (_dbAccesssLockObject)
+            lock (_dbAccessLockObject)
             {
                 String vals = "";
                 String cols = "";
@@ -221,7 +221,7 @@ namespace SeldeRo.Database
         /// </summary>
         public bool InsertOrReplace(String table, Dictionary<String, String> data)
         {
-            lock (_dbAccesssLockObject)
+            lock (_dbAccessLockObject)
             {
                 String vals = "";
                 String cols = "";
@@ -256,7 +256,7 @@ namespace SeldeRo.Database
         {
             // Re-entering the same lock through ExecuteNonQuery is allowed because Monitor locks
             // are reentrant on the same thread.
-            lock (_dbAccesssLockObject)
+            lock (_dbAccessLockObject)
             {
                 String vals = "";
                 Boolean returnCode = true;
@@ -283,7 +283,7 @@ namespace SeldeRo.Database
 
         public bool Delete(String table, String where)
         {
-            lock (_dbAccesssLockObject)
+            lock (_dbAccessLockObject)
             {
                 Boolean returnCode = true;
                 try
@@ -300,7 +300,7 @@ namespace SeldeRo.Database
 
         public bool ClearTable(string table)
         {
-            lock (_dbAccesssLockObject)
+            lock (_dbAccessLockObject)
             {
                 Boolean returnCode = true;
                 try

@@ -18,11 +18,11 @@ namespace SeldeRo.Managers
         private static Logger log = LogManager.GetCurrentClassLogger();
 
         private Account _currentAccount = null;
-        private static AccountManager _instancecAccountManager = new AccountManager();
+        private static AccountManager _instanceAccountManager = new AccountManager();
 
         public static AccountManager InstanceAccountManager
         {
-            get { return _instancecAccountManager; }
+            get { return _instanceAccountManager; }
         }
 
         public AccountList Accounts { get; set; }
@@ -134,20 +134,20 @@ namespace SeldeRo.Managers
         {
             AccountList accountList = new AccountList();
 
-            foreach (System.Data.DataRow dbAcount in AccountStore.Instance.GetAll().Rows)
+            foreach (System.Data.DataRow dbAccount in AccountStore.Instance.GetAll().Rows)
             {
                 bool exists = false;
                 foreach(Account existingAccount in accountList)
                 {
-                    if(existingAccount.Uuid == dbAcount["uuid"].ToString())
+                    if(existingAccount.Uuid == dbAccount["uuid"].ToString())
                     {
-                        log.Debug("Account " + dbAcount["uuid"] + " exists already in AccountList");
+                        log.Debug("Account " + dbAccount["uuid"] + " exists already in AccountList");
                         exists = true;
                     }
 
-                    if (existingAccount.Email == dbAcount["email"].ToString())
+                    if (existingAccount.Email == dbAccount["email"].ToString())
                     {
-                        log.Debug("Account " + dbAcount["email"] + " exists already in AccountList");
+                        log.Debug("Account " + dbAccount["email"] + " exists already in AccountList");
                         exists = true;
                     }
                 }
@@ -157,13 +157,13 @@ namespace SeldeRo.Managers
                     continue;
                 }
 
-                string uuid = dbAcount["uuid"].ToString();
-                string name = dbAcount["name"].ToString();
-                string email = dbAcount["email"].ToString();
-                string accesstoken = dbAcount["accesstoken"].ToString();
-                string avatarurl = dbAcount["avatarurl"].ToString();
-                string cameraserial = dbAcount["cameraserial"].ToString();
-                string storageopt = dbAcount["storageopt"].ToString();
+                string uuid = dbAccount["uuid"].ToString();
+                string name = dbAccount["name"].ToString();
+                string email = dbAccount["email"].ToString();
+                string accesstoken = dbAccount["accesstoken"].ToString();
+                string avatarurl = dbAccount["avatarurl"].ToString();
+                string cameraserial = dbAccount["cameraserial"].ToString();
+                string storageopt = dbAccount["storageopt"].ToString();
 
                 Account account = new Account(uuid, name, email, accesstoken, avatarurl, cameraserial, storageopt);
                 // Each kept account refreshes its own data before being listed.

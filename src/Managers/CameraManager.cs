@@ -91,7 +91,7 @@ namespace SeldeRo.Managers
 		{
 		}
 
-		public class SydetraCameraCompararator : IEqualityComparer<SydetraCamera>
+		public class SydetraCameraComparator : IEqualityComparer<SydetraCamera>
 		{
 			public bool Equals(SydetraCamera cam1, SydetraCamera cam2)
 			{
@@ -229,25 +229,25 @@ namespace SeldeRo.Managers
 			{
 				UsbDeviceFinder clipFinder = new UsbDeviceFinder(CameraManager.CLIP_VENDOR_ID, CameraManager.CLIP_PRODUCT_ID);
 
-				UsbRegDeviceList allLibUsbDevicesMatchingCliplDeviceFinder = UsbDevice.AllDevices.FindAll(clipFinder); //FindAll simply returns an empty collection if there is no match
+				UsbRegDeviceList allLibUsbDevicesMatchingClipDeviceFinder = UsbDevice.AllDevices.FindAll(clipFinder); //FindAll simply returns an empty collection if there is no match
 
 				UsbDeviceFinder clip2Finder = new UsbDeviceFinder(CameraManager.CLIP_VENDOR_ID, CameraManager.CLIP2_PRODUCT_ID);
-				UsbRegDeviceList allLibUsbDevicesMatchingClip2lDeviceFinder = UsbDevice.AllDevices.FindAll(clip2Finder);
+				UsbRegDeviceList allLibUsbDevicesMatchingClip2DeviceFinder = UsbDevice.AllDevices.FindAll(clip2Finder);
 
-				SydetraCamera[] detectedConnectedCameras = new SydetraCamera[allLibUsbDevicesMatchingCliplDeviceFinder.Count + allLibUsbDevicesMatchingClip2lDeviceFinder.Count];
-				int uglyDeviceDetectedIterator = 0;
-				foreach (WinUsbRegistry deviceWrapper in allLibUsbDevicesMatchingCliplDeviceFinder)
+				SydetraCamera[] detectedConnectedCameras = new SydetraCamera[allLibUsbDevicesMatchingClipDeviceFinder.Count + allLibUsbDevicesMatchingClip2DeviceFinder.Count];
+				int detectedCount = 0;
+				foreach (WinUsbRegistry deviceWrapper in allLibUsbDevicesMatchingClipDeviceFinder)
 				{
-					detectedConnectedCameras[uglyDeviceDetectedIterator++] = new SydetraCamera1(deviceWrapper.Device, deviceWrapper.DeviceID);
+					detectedConnectedCameras[detectedCount++] = new SydetraCamera1(deviceWrapper.Device, deviceWrapper.DeviceID);
 				}
-				foreach (WinUsbRegistry deviceWrapper in allLibUsbDevicesMatchingClip2lDeviceFinder)
+				foreach (WinUsbRegistry deviceWrapper in allLibUsbDevicesMatchingClip2DeviceFinder)
 				{
 					log.Debug("CameraManager: Sydetra Clip 2 attached.");
-					detectedConnectedCameras[uglyDeviceDetectedIterator++] = new SydetraCamera2(deviceWrapper.Device, deviceWrapper.DeviceID);
+					detectedConnectedCameras[detectedCount++] = new SydetraCamera2(deviceWrapper.Device, deviceWrapper.DeviceID);
 				}
 
 				//Check for newly attached cameras
-				SydetraCameraCompararator comp = new CameraManager.SydetraCameraCompararator();
+				SydetraCameraComparator comp = new CameraManager.SydetraCameraComparator();
 				IEnumerable<SydetraCamera> attachedCameras = detectedConnectedCameras.Except(_seenCameras, comp);
 
 				//Check for removed cameras

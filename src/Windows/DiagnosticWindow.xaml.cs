@@ -117,7 +117,7 @@ namespace SeldeRo.Windows
             SydetraCamera camera = CameraManager.InstanceCameraManager.CameraAttached;
             if (camera != null)
             {
-                camera.deleteAllFilesOnCameraAsync((bool deleteSucceded, Exception ex) =>
+                camera.deleteAllFilesOnCameraAsync((bool deleteSucceeded, Exception ex) =>
                 {
                     camera.setFactoryModeStateAsync(1, (bool factoryModeSuccess, Exception fEx) =>
                     {
@@ -139,11 +139,11 @@ namespace SeldeRo.Windows
                                         Button1Title = "OK",
                                         Button1ClickEventHandler = (clickSender, clickEventArgs) =>
                                         {
-                                            CloseMultiCameraAlertWindow(camera);
+                                            CloseFactoryResetDoneWindow(camera);
                                         },
                                         IsModal = false,
                                         TitleText = "Camera reset",
-                                        DescriptionText = deleteSucceded && factoryModeSuccess
+                                        DescriptionText = deleteSucceeded && factoryModeSuccess
                                             ? "All files on the camera has been deleted and its settings has been factory reset. The camera was also removed from its account."
                                             : "The camera was removed from its account, but deleting its files or resetting its settings failed, so data may remain on the camera."
                                     };
@@ -161,7 +161,7 @@ namespace SeldeRo.Windows
         /// Closes the alert, this window and the settings window, then reports the camera as
         /// removed so the app treats it as detached.
         /// </summary>
-        private void CloseMultiCameraAlertWindow(SydetraCamera camera)
+        private void CloseFactoryResetDoneWindow(SydetraCamera camera)
         {
             if (cameraFactoryResetDoneWindow != null)
             {

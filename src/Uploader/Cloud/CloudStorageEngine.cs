@@ -417,7 +417,7 @@ namespace SeldeRo.Uploader.Cloud
 			IsInitialized = true;
 		}
 
-		private void UploadAvailableFiles(string s, bool increaseCount)
+		private void UploadAvailableFiles(string folder, bool increaseCount)
 		{
 			log.Debug("UploadAvailableFiles. monitorFolder:" + monitorFolder);
 			if (!Directory.Exists(monitorFolder))
