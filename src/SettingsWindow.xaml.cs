@@ -91,8 +91,6 @@ namespace SeldeRo
             this.AddRightPanelController(generalSettingsController);
         }
 
-        // --------- My stuff down here --------- //
-        
         internal BaseUserControl CurrentController { get; set; }
 
         internal void OnLogin()

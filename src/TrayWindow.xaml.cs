@@ -781,14 +781,10 @@ namespace SeldeRo
 					// reached through the Dispatcher.
 					Application.Current.Dispatcher.Invoke(new Action(() =>
 					{
-						Application.Current.Dispatcher.Invoke(new Action(
-							() =>
-							{
-								ConnectProgress.IsActive = false;
+						ConnectProgress.IsActive = false;
 
-								var userSignupSplash = new UserSignupSplash(AccountManager.InstanceAccountManager);
-								userSignupSplash.Show();
-							}));
+						var userSignupSplash = new UserSignupSplash(AccountManager.InstanceAccountManager);
+						userSignupSplash.Show();
 					}));
 				}
 				else
@@ -1380,7 +1376,7 @@ namespace SeldeRo
 		/// so only calls made through a TrayWindow reference get the flag; other closes are turned
 		/// into Hide.
 		/// </summary>
-		private void Close()
+		private new void Close()
 		{
 			_exitApplication = true;
 			base.Close();

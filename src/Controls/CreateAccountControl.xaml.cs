@@ -213,18 +213,18 @@ namespace SeldeRo.Controls
             // to a fixed value instead of failing.
             try
             {
-                signupData.Gender = ((global::SeldeRo.Objects.Gender)GenderComboBox.SelectedItem).Initial;
+                signupData.Gender = ((Gender)GenderComboBox.SelectedItem).Initial;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 signupData.Gender = "O";
             }
 
             try
             {
-                signupData.Born = ((global::SeldeRo.Objects.Born)BornComboBox.SelectedItem).Year;
+                signupData.Born = ((Born)BornComboBox.SelectedItem).Year;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // "0" is shorter than 4 characters, so IsValidSignupData rejects it with "You need
                 // to select a year".
@@ -234,9 +234,9 @@ namespace SeldeRo.Controls
 
             try
             {
-                signupData.Country = ((global::SeldeRo.Objects.Country)CountryComboBox.SelectedItem).Code;
+                signupData.Country = ((Country)CountryComboBox.SelectedItem).Code;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 signupData.Country = "US";
             }
@@ -249,14 +249,14 @@ namespace SeldeRo.Controls
 
             // signupData is captured so the login that follows uses exactly the email and password
             // that were submitted.
-            SeldeRo.API.SydetraAPI.SignUp(signupData, x => SignUpCallback(x, signupData));
+            SydetraAPI.SignUp(signupData, x => SignUpCallback(x, signupData));
         }
 
         /// <summary>
         /// A null response means no reply was received. Only HTTP 201 Created counts as an account
         /// being made.
         /// </summary>
-        private void SignUpCallback(RestSharp.IRestResponse<API.SydetraAPI.SignupError> signupRes, API.SydetraAPI.SignUpData signupData)
+        private void SignUpCallback(RestSharp.IRestResponse<SydetraAPI.SignupError> signupRes, SydetraAPI.SignUpData signupData)
         {
             if (signupRes == null)
             {
@@ -277,7 +277,7 @@ namespace SeldeRo.Controls
                         authRes.StatusCode == System.Net.HttpStatusCode.OK)
                     {
                         // Fetching the user needs the access token returned by the login.
-                        SeldeRo.API.SydetraAPI.GetUser(authRes.Data.accessToken, userRes =>
+                        SydetraAPI.GetUser(authRes.Data.accessToken, userRes =>
                         {
                             if (userRes.ResponseStatus != RestSharp.ResponseStatus.Error &&
                                 userRes.StatusCode == System.Net.HttpStatusCode.OK)
@@ -305,7 +305,7 @@ namespace SeldeRo.Controls
                 {
                     ShowError("Unable to create a new account right now. Please try again later.", signupRes.Data.errors);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     ShowError("Unable to create a new account right now. Please try again later.");
                 }
@@ -319,7 +319,7 @@ namespace SeldeRo.Controls
         /// <summary>
         /// This runs on the UI thread. LoginComplete is called after the settings window is closed.
         /// </summary>
-        private void FinishSignup(RestSharp.IRestResponse<API.Objects.User> userRes, RestSharp.IRestResponse<SydetraAPI.AuthResponse> authRes)
+        private void FinishSignup(RestSharp.IRestResponse<User> userRes, RestSharp.IRestResponse<SydetraAPI.AuthResponse> authRes)
         {
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
@@ -344,42 +344,39 @@ namespace SeldeRo.Controls
 
             if (error != null)
             {
-                if (error != null)
+                if (error.email != null && error.email.Any())
                 {
-                    if (error.email != null && error.email.Any())
-                    {
-                        errorMessage = error.email[0];
-                    }
-                    else if (error.password != null && error.password.Any())
-                    {
-                        errorMessage = error.password[0];
-                    }
-                    else if (error.full_name != null && error.full_name.Any())
-                    {
-                        errorMessage = error.full_name[0];
-                    }
-                    else if (error.birth_year != null && error.birth_year.Any())
-                    {
-                        errorMessage = error.birth_year[0];
-                    }
-                    else if (error.country != null && error.country.Any())
-                    {
-                        errorMessage = error.country[0];
-                    }
-                    else if (error.gender != null && error.gender.Any())
-                    {
-                        errorMessage = error.gender[0];
-                    }
+                    errorMessage = error.email[0];
+                }
+                else if (error.password != null && error.password.Any())
+                {
+                    errorMessage = error.password[0];
+                }
+                else if (error.full_name != null && error.full_name.Any())
+                {
+                    errorMessage = error.full_name[0];
+                }
+                else if (error.birth_year != null && error.birth_year.Any())
+                {
+                    errorMessage = error.birth_year[0];
+                }
+                else if (error.country != null && error.country.Any())
+                {
+                    errorMessage = error.country[0];
+                }
+                else if (error.gender != null && error.gender.Any())
+                {
+                    errorMessage = error.gender[0];
                 }
             }
 
             return errorMessage;
         }
 
-        private SeldeRo.Objects.Account SaveAccountBySignupResponse(SeldeRo.API.Objects.User user, SeldeRo.API.SydetraAPI.AuthResponse authRes)
+        private Account SaveAccountBySignupResponse(User user, SydetraAPI.AuthResponse authRes)
         {
             var avatarUrl = user.avatar != null ? user.avatar.src : string.Empty;
-            var account = new SeldeRo.Objects.Account(user.uuid, user.full_name, user.email, authRes.accessToken, avatarUrl, user.camera[0].serial_number, Account.CloudStorage);
+            var account = new Account(user.uuid, user.full_name, user.email, authRes.accessToken, avatarUrl, user.camera[0].serial_number, Account.CloudStorage);
             account.SaveToDb();
             return account;
         }
@@ -388,7 +385,7 @@ namespace SeldeRo.Controls
         /// Checks run in order and stop at the first failure, focusing that field. The email
         /// confirmation is checked last.
         /// </summary>
-        private bool IsValidSignupData(SeldeRo.API.SydetraAPI.SignUpData signupData, string repeatedEmail)
+        private bool IsValidSignupData(SydetraAPI.SignUpData signupData, string repeatedEmail)
         {
             ResetErrors();
 
@@ -550,7 +547,7 @@ namespace SeldeRo.Controls
 
             try
             {
-                var m = new MailAddress(emailaddress);
+                new MailAddress(emailaddress);
 
                 return true;
             }

@@ -1,3 +1,4 @@
+using SeldeRo.API;
 using SeldeRo.Framework;
 using SeldeRo.Managers;
 using SeldeRo.Models;
@@ -355,7 +356,7 @@ namespace SeldeRo.Controls
         {
             string systemVersion = Environment.OSVersion.ToString();
             string ourVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
-            string serverUrl = "https://service.example";
+            string serverUrl = SydetraAPI.BaseUrl;
             // If there are no accounts, the count is reported as 0 and Accounts.Count is not read.
             int accountCount = (accountManager.HasAccounts()) ? accountManager.Accounts.Count : 0;
             int cameraCount = CameraManager.InstanceCameraManager.Cameras.Length;

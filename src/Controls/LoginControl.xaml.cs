@@ -171,7 +171,7 @@ namespace SeldeRo.Controls
 
                 // Success needs both a completed transport and HTTP 200. Anything else, including
                 // server errors, is reported as a wrong email or password.
-                if(authRes.ResponseStatus != ResponseStatus.Error && authRes.StatusCode == System.Net.HttpStatusCode.OK)
+                if(authRes.ResponseStatus != ResponseStatus.Error && authRes.StatusCode == HttpStatusCode.OK)
                 {
                     // The access token is masked in this log line, and only the other token fields
                     // are written out.

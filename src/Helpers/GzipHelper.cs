@@ -17,10 +17,10 @@ namespace SeldeRo.Helpers
         /// </summary>
         public static void CreateTar(List<string> filesToInclude, string path, string outputTarFilename)
         {
-            string archiveName = System.IO.Path.Combine(path, outputTarFilename);
-            if (System.IO.File.Exists(archiveName))
+            string archiveName = Path.Combine(path, outputTarFilename);
+            if (File.Exists(archiveName))
             {
-                System.IO.File.Delete(archiveName);
+                File.Delete(archiveName);
             }
             
             // Changes the process-wide current directory as a side effect.
@@ -39,9 +39,6 @@ namespace SeldeRo.Helpers
 
                     foreach (string filenameToInclude in filesToInclude)
                     {
-                        string filename = Path.GetFileName(filenameToInclude);
-                        string path2 = Path.Combine(path, filename);
-
                         if (!filenameToInclude.EndsWith(".tar"))
                         {
                             TarEntry tarEntry = TarEntry.CreateEntryFromFile(filenameToInclude);

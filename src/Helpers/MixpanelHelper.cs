@@ -8,7 +8,6 @@ using SeldeRo.Uploader.Helper;
 using NLog;
 using RestSharp;
 using RestSharp.Serializers;
-using ServiceStack.Text;
 
 namespace SeldeRo.Helpers
 {
@@ -69,9 +68,7 @@ namespace SeldeRo.Helpers
                     log.Debug("Mixpanel Response. " + responseString);
                 });
             }
-#pragma warning disable CS0168 // Variable is declared but never used
             catch (Exception ex)
-#pragma warning restore CS0168 // Variable is declared but never used
             {
                 log.ErrorException("Track throw exception", ex);
             }

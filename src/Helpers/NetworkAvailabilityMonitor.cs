@@ -53,9 +53,7 @@ namespace SeldeRo.Helpers
                     this.OnNetworkAvailabilityChanged.Invoke(this.IsOnline);
                 }
             }
-#pragma warning disable CS0168 // Variable is declared but never used
-            catch (System.Exception ex)
-#pragma warning restore CS0168 // Variable is declared but never used
+            catch (System.Exception)
             {
             }
         }

@@ -91,7 +91,7 @@ namespace SeldeRo.Uploader.Cloud
 		/// Ninety seconds after Stop, shutdown is reported complete even if tasks are still counted
 		/// as running.
 		/// </summary>
-		const long SHUTDOWNCLEANUP_TIMEOUT = (long)90000;
+		const long SHUTDOWNCLEANUP_TIMEOUT = 90000;
 
 		static Regex allocationRegex = new Regex("^allocation_");
 		static Regex manifestRegex = new Regex("^manifest_");
@@ -505,7 +505,7 @@ namespace SeldeRo.Uploader.Cloud
 						{ "time_taken", timeTakenSec },
 						{ "tar_files", TransferTotalCompletionCount },
 						{ "size", TransferTotalSize },
-						{ "avg_speed", (double)TransferTotalCompletionSize / (double)timeTakenSec },
+						{ "avg_speed", (double)TransferTotalCompletionSize / timeTakenSec },
 						{ "reason", controller.account.IsPaused ? "paused" : "complete" }
 					};
 					MixpanelHelper.Track("client_upload_session_complete", data); 
@@ -813,7 +813,7 @@ namespace SeldeRo.Uploader.Cloud
             // handed on as the sender the callback reads.
             toReturn.StreamTransferProgress += (client, progress) => UploadProgressCallback(toReturn, progress);
 
-			FileInfo fileInfo = new System.IO.FileInfo(path);
+			FileInfo fileInfo = new FileInfo(path);
 			log.Debug("Uploading " + fileInfo.Length + " bytes from file " + path + " using the Amazon key " + credentials.GenerateUploadKey(Path.GetFileName(path)));
 			return toReturn;
 		}
