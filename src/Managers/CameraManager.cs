@@ -566,27 +566,27 @@ namespace SeldeRo.Managers
 
 		#endregion IDispose Methods
 
-		public void CheckAndUpdateCameraFirmware(SydetraCamera Camera, CameraFirmwareUpdateInfo latestAvailableFirmware)
+		public void CheckAndUpdateCameraFirmware(SydetraCamera camera, CameraFirmwareUpdateInfo latestAvailableFirmware)
 		{
-			if (Camera == null || latestAvailableFirmware == null)
+			if (camera == null || latestAvailableFirmware == null)
 			{
 				return;
 			}
 
-            if (Camera.clipVersion == 2 && Camera.WifiUploaderEnabled == 1)
+            if (camera.clipVersion == 2 && camera.WifiUploaderEnabled == 1)
             {
                 return;
             }
 
 			String latestVersion = string.Format("v{0}.{1}.{2}", latestAvailableFirmware.major_version, latestAvailableFirmware.minor_version, latestAvailableFirmware.patch_version);
 
-			String currentVersion = Camera.FirmwareVersion;
+			String currentVersion = camera.FirmwareVersion;
 			if (currentVersion.Contains("_")) // we also have platform identifiers in current versions
 			{
 				currentVersion = currentVersion.Split('_')[0];
 			}
 
-			log.Debug("clip firmware = '" + Camera.FirmwareVersion + "', server says there is a '" + latestVersion + "'");
+			log.Debug("clip firmware = '" + camera.FirmwareVersion + "', server says there is a '" + latestVersion + "'");
 			var regex = new Regex("v*([0-9]+)\\.([0-9]+)\\.([0-9]+)");
 			bool newerFirmwareAvailable = false;
 			var matches = regex.Match(currentVersion);
@@ -636,7 +636,7 @@ namespace SeldeRo.Managers
 						log.Debug("Gotten Camera Firmware from Sydetra server as " + fwFileName);
 						if (fwFileName != null)
 						{
-							if (Camera.clipVersion == 1 && GzipHelper.IsFileGzipCompressed(fwFileName))
+							if (camera.clipVersion == 1 && GzipHelper.IsFileGzipCompressed(fwFileName))
 							{
 								log.Debug("Unpacking clip1 firware update");
 								// unpack gzip'ed firmware for unpatched Clips 1
@@ -646,13 +646,13 @@ namespace SeldeRo.Managers
 								fwFileName = tempFile;
 							}
 
-							Camera.sendFirmwareToDeviceAsync(fwFileName, (bool success, Exception e) =>
+							camera.sendFirmwareToDeviceAsync(fwFileName, (bool success, Exception e) =>
 							{
 								File.Delete(fwFileName);
 								log.Info((success) ? "Firmware successfully sent to device" : "Failed sending firmware to device");
 								if (success)
 								{
-									Camera.IsFirmwareUpdated = true;
+									camera.IsFirmwareUpdated = true;
 
 									MixpanelHelper.Track("client_camera_firmware_updated", new Dictionary<string, Object>()
 									{

@@ -75,7 +75,7 @@ namespace SeldeRo.Controls.Alerts
         /// The parameter is not used. The sender is always this control and the args always carry
         /// this control's UserObject. Nothing happens when there are no subscribers.
         /// </summary>
-        protected void RaiseButton1ClickEvent(AlertControlBase genericRetryAlertControl)
+        protected void RaiseButton1ClickEvent(AlertControlBase alertControl)
         {
             if (Button1ClickEvent != null)
             {
@@ -87,7 +87,7 @@ namespace SeldeRo.Controls.Alerts
         /// Same contract as Button1: the parameter is ignored and the call does nothing without
         /// subscribers.
         /// </summary>
-        protected void RaiseButton2ClickEvent(AlertControlBase genericRetryAlertControl)
+        protected void RaiseButton2ClickEvent(AlertControlBase alertControl)
         {
             if (Button2ClickEvent != null)
             {
